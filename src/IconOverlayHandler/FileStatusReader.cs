@@ -18,7 +18,7 @@ namespace IconOverlayHandler
         ConcurrentDictionary<string, SyncStatus> fileStatusCollect;
         ConcurrentBag<string> listenFolders;
         BlockingCollection<string> queryQueue;
-        bool serverIsOk = false;
+        internal bool serverIsOk = false;
 
         private static FileStatusReader instance;
 
@@ -222,7 +222,7 @@ namespace IconOverlayHandler
             return p1.Length == p2.Length || p2[p1.Length] == '/' || p1[p1.Length - 1] == '/';
         }
 
-        private bool isInSyncDir(string path)
+        internal bool isInSyncDir(string path)
         {
             if (!instance.serverIsOk)
                 return false;
