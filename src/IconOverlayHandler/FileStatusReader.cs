@@ -39,6 +39,7 @@ namespace IconOverlayHandler
                         instance.fileStatusCollect.Clear();
                         string s;
                         while (instance.listenFolders.TryTake(out s));
+                        while (instance.queryQueue.TryTake(out s));
 
                         NamedPipeClientStream client = new NamedPipeClientStream(".", "wangpan", PipeDirection.InOut, PipeOptions.Asynchronous);
                         client.Connect();
