@@ -21,10 +21,7 @@ namespace SharpShell.Attributes
     {
         public RegistrationNameAttribute(string registrationName)
         {
-            RegistrationName = registrationName;
         }
-
-        public string RegistrationName { get; private set; }
     }
 }
 
