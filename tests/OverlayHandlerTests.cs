@@ -67,11 +67,12 @@ namespace Tests
         [Fact]
         public void SyncedFileInTheFoldersGetsTheSyncedOverlay()
         {
-            string file = root + "/a/f", outside = root + "/f";
-            server.Apply("Synced " + outside);
-            server.Apply("Synced " + file);
-            Shows(synced, outside);
+            string file = root + "/a/f", later = root + "/ab/f", outside = root + "/f";
+            foreach (string path in new[] { file, later, outside })
+                server.Apply("Synced " + path);
             Eventually(() => Shows(synced, file));
+            Shows(synced, outside); // asked before `later`, so a query it wrongly makes is answered first
+            Eventually(() => Shows(synced, later));
             Assert.False(Shows(unsynced, file));
             Assert.False(Shows(synced, outside) || Shows(unsynced, outside));
         }
