@@ -34,7 +34,7 @@ namespace Stubs
                 {
                     var attributes = File.Exists(path) || Directory.Exists(path)
                         ? (FILE_ATTRIBUTE)File.GetAttributes(path) : FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL;
-                    var shown = handlers.Where(h => h.IsMemberOf(path, attributes) == SharpIconOverlayHandler.S_OK);
+                    var shown = handlers.Where(h => h.IsMemberOf(path, attributes) == SharpIconOverlayHandler.S_OK).ToList();
                     Console.WriteLine(path + ": " + (shown.Any() ? string.Join(", ", shown.Select(h => h.GetType().FullName)) : "no overlay"));
                 }
             }
