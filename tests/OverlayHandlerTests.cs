@@ -24,7 +24,12 @@ namespace Tests
         {
             Directory.CreateDirectory(root + "/a");
             Directory.CreateDirectory(root + "/ab");
-            server = new SyncServer(new[] { root + "/a", root + "/ab" });
+            server = StartSyncServer();
+        }
+
+        SyncServer StartSyncServer()
+        {
+            return new SyncServer(new[] { root + "/a", root + "/ab" });
         }
 
         public void Dispose()
@@ -122,19 +127,23 @@ namespace Tests
         {
             string syncing = root + "/a/f", recent = Write("ab/recent", 1);
             Func<bool> badged = () => Shows(unsynced, syncing) || Shows(synced, recent) || Shows(welvera, recent);
-            server.Apply("Syncing " + syncing);
-            server.Apply("Synced " + recent);
-            Eventually(() => Shows(unsynced, syncing) && Shows(synced, recent) && Shows(welvera, recent));
+            Func<bool> allBadged = () => Shows(unsynced, syncing) && Shows(synced, recent) && Shows(welvera, recent);
+            void Feed()
+            {
+                server.Apply("Syncing " + syncing);
+                server.Apply("Synced " + recent);
+            }
+            Feed();
+            Eventually(allBadged);
 
             server.Stop();
             Eventually(() => !badged());
             Thread.Sleep(500);
             Assert.False(badged());
 
-            server = new SyncServer(new[] { root + "/a", root + "/ab" });
-            server.Apply("Syncing " + syncing);
-            server.Apply("Synced " + recent);
-            Eventually(() => Shows(unsynced, syncing) && Shows(synced, recent) && Shows(welvera, recent));
+            server = StartSyncServer();
+            Feed();
+            Eventually(allBadged);
         }
     }
 }
