@@ -136,6 +136,8 @@ namespace Tests
             Feed();
             Eventually(allBadged);
 
+            for (var until = DateTime.Now.AddMilliseconds(200); DateTime.Now < until;)
+                Shows(synced, root + "/a/unknown"); // leaves queries to send when the client goes
             server.Stop();
             Eventually(() => !badged());
             Thread.Sleep(500);
