@@ -21,6 +21,7 @@ namespace IconOverlayHandler
         internal bool serverIsOk = false;
 
         private static FileStatusReader instance;
+        private static readonly object instanceLock = new object();
 
         private static void Log(string s)
         {
@@ -182,15 +183,18 @@ namespace IconOverlayHandler
         {
             get
             {
-                if (instance == null)
+                lock (instanceLock)
                 {
-                    instance = new FileStatusReader();
-                    instance.listenFolders = new ConcurrentBag<string>();
-                    instance.fileStatusCollect = new ConcurrentDictionary<string, SyncStatus>();
-                    instance.queryQueue = new BlockingCollection<string>();
-                    StartClient();
+                    if (instance == null)
+                    {
+                        instance = new FileStatusReader();
+                        instance.listenFolders = new ConcurrentBag<string>();
+                        instance.fileStatusCollect = new ConcurrentDictionary<string, SyncStatus>();
+                        instance.queryQueue = new BlockingCollection<string>();
+                        StartClient();
+                    }
+                    return instance;
                 }
-                return instance;
             }
         }
 
