@@ -57,11 +57,15 @@ namespace Welvera.IconOverlayHandler
         public void logEvent(string message){
             string sSource = "Welvera";
             // The event source is registered under the Application log on first use; later calls
-            // write straight to it.
-            if ( !EventLog.SourceExists(sSource) )
-                 EventLog.CreateEventSource(sSource, "Application");
+            // write straight to it. Where the source can't be registered the entry is dropped, as
+            // the shell must not get the exception.
+            try{
+              if ( !EventLog.SourceExists(sSource) )
+                   EventLog.CreateEventSource(sSource, "Application");
 
-            EventLog.WriteEntry(sSource, message, EventLogEntryType.Error);
+              EventLog.WriteEntry(sSource, message, EventLogEntryType.Error);
+            }catch(Exception){
+            }
         }
 
         protected override Icon GetOverlayIcon()
